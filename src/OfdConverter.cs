@@ -17,6 +17,7 @@ using System.Drawing.Imaging;
 using Spire.Pdf;
 using Spire.Doc;
 using Newtonsoft.Json;
+using FileFormat = Spire.Doc.FileFormat;
 
 // 自定义进度通知实现类
 public class CustomProgressNotifier : Spire.Pdf.IProgressNotifier

@@ -44,6 +44,8 @@ class SpireUtils
     /// </summary>
     public delegate void ProgressCallback(int iMinVal, int iMaxVal, int iVal, string szInfo);
 
+    public static void InitLicence() => InitLicence(SPIRE_KEY);
+
     /// <summary>
     /// Each Spire library keeps its own licence state, so the same key is set on all four.
     /// </summary>
@@ -87,7 +89,7 @@ class SpireUtils
     {
         // Spire.Pdf.Conversion.OfdConverter opens the OFD file only to read its page count;
         // nothing is converted.
-        OfdConverter converter = new OfdConverter(filePath);
+        var converter = new Spire.Pdf.Conversion.OfdConverter(filePath);
 
         return converter.PageCount;
     }
@@ -137,7 +139,7 @@ class SpireUtils
     //从OFD流中加载
     public static PdfDocument? CreatePdfFromOfd(Stream stream)
     {
-        OfdConverter converter = new OfdConverter(stream);
+        var converter = new Spire.Pdf.Conversion.OfdConverter(stream);
         using MemoryStream ms = new MemoryStream();
         // The OFD is converted into memory and loaded back as a PdfDocument, so no temporary file
         // is written.
