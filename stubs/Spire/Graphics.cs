@@ -222,11 +222,12 @@ namespace Spire.Pdf.Graphics
             }
         }
 
-        /// <summary>The font file that fontconfig finds closest to the family and style among those that hold the characters of text.</summary>
+        /// <summary>The font file that fontconfig finds closest to the family or PostScript name and style, among those that hold the characters of text.</summary>
         public static string Match(string family, bool bold, bool italic, string text)
         {
-            string pattern = string.Concat(family.Select(c => "\\-:,".Contains(c) ? "\\" + c : c.ToString()))
-                + (bold ? ":bold" : "") + (italic ? ":italic" : "");
+            // A PDF names its fonts by PostScript name, so the name is looked up as both.
+            string name = string.Concat(family.Select(c => "\\-:,".Contains(c) ? "\\" + c : c.ToString()));
+            string pattern = name + ":postscriptname=" + name + (bold ? ":bold" : "") + (italic ? ":italic" : "");
             IEnumerable<char> chars = text.Where(c => !char.IsWhiteSpace(c) && !char.IsSurrogate(c)).Distinct().OrderBy(c => c);
             if (chars.Any())
             {

@@ -2,9 +2,13 @@
 // no registry here serves: only the members that src/ calls, each handing the work on to
 // LibreOffice (soffice --headless --convert-to) from Debian's packages.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Text;
+using System.Xml.Linq;
 using Spire.Pdf;
 
 namespace Spire.Pdf
@@ -100,13 +104,32 @@ namespace Spire.Doc
 
         public void SaveToFile(string path, FileFormat format)
         {
-            string convertTo = format switch
+            if (format == FileFormat.Txt)
             {
-                FileFormat.Txt => "txt:Text (encoded):UTF8",
-                FileFormat.Doc => "doc:MS Word 97",
-                _ => "docx:MS Word 2007 XML",
-            };
+                File.WriteAllText(path, Text(extension == "docx" ? data : LibreOffice.Convert(data, extension, "docx:MS Word 2007 XML", infilter)), Encoding.UTF8);
+                return;
+            }
+            string convertTo = format == FileFormat.Doc ? "doc:MS Word 97" : "docx:MS Word 2007 XML";
             File.WriteAllBytes(path, LibreOffice.Convert(data, extension, convertTo, infilter));
+        }
+
+        /// <summary>
+        /// The text of every paragraph of a docx, a line each, text boxes included where they stand
+        /// (LibreOffice's own text export leaves them out, and a PDF imported into Writer holds
+        /// all its text in them). Of content given twice for older readers, the newer form counts.
+        /// </summary>
+        private static string Text(byte[] docx)
+        {
+            XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+            XNamespace mc = "http://schemas.openxmlformats.org/markup-compatibility/2006";
+            using ZipArchive zip = new ZipArchive(new MemoryStream(docx));
+            XDocument xml = XDocument.Load(zip.GetEntry("word/document.xml")!.Open());
+            IEnumerable<string> paragraphs = xml.Descendants(w + "p")
+                .Where(p => !p.Ancestors(mc + "Fallback").Any())
+                .Select(p => string.Concat(p.Descendants()
+                    .Where(e => e.Ancestors(w + "p").First() == p)
+                    .Select(e => e.Name == w + "t" ? e.Value : e.Name == w + "tab" ? "\t" : e.Name == w + "br" ? "\n" : "")));
+            return string.Join("\n", paragraphs);
         }
 
         public void SaveToStream(Stream stream, ToPdfParameterList parameters) =>
