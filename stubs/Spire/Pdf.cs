@@ -251,7 +251,7 @@ namespace Spire.Pdf.Texts
         public string ExtractText(PdfTextExtractOptions options)
         {
             using var doc = UglyToad.PdfPig.PdfDocument.Open(page.Owner.Bytes());
-            return ContentOrderTextExtractor.GetText(doc.GetPage(page.Index + 1), true);
+            return ContentOrderTextExtractor.GetText(doc.GetPage(page.Index + 1), false);
         }
     }
 }
