@@ -1,12 +1,15 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 /// <summary>The page image jobs, on a three-page OFD.</summary>
-public class ImageJobTests
+public class ImageJobTests : IDisposable
 {
     private readonly string dir = Cli.TempDir();
+
+    public void Dispose() => Directory.Delete(dir, true);
 
     private string[] Images(string folder) =>
         Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal).ToArray()!;

@@ -1,11 +1,14 @@
+using System;
 using System.IO;
 using System.Text;
 using Xunit;
 
 /// <summary>The Word, Excel and PowerPoint jobs, through LibreOffice.</summary>
-public class OfficeJobTests
+public class OfficeJobTests : IDisposable
 {
     private readonly string dir = Cli.TempDir();
+
+    public void Dispose() => Directory.Delete(dir, true);
 
     [Theory]
     [InlineData("sample.docx")]

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -5,9 +6,11 @@ using System.Text;
 using Xunit;
 
 /// <summary>The text, PDF, image and page-count jobs, and how Main answers what it can't run.</summary>
-public class PdfJobTests
+public class PdfJobTests : IDisposable
 {
     private readonly string dir = Cli.TempDir();
+
+    public void Dispose() => Directory.Delete(dir, true);
 
     [Theory]
     [InlineData("utf-8")]
