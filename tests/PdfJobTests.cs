@@ -76,7 +76,7 @@ public class PdfJobTests : IDisposable
     }
 
     [Fact]
-    public void Image2OfdPutsTheImageOnAPageTenPointsWider()
+    public void Image2OfdPutsTheImageOnAPageWithATenPointMargin()
     {
         string ofd = Path.Combine(dir, "out.ofd");
 
