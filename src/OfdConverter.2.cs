@@ -219,7 +219,7 @@ class OfdConverter
             {
                 string szTmpFilePath = Path.GetTempPath() + Path.GetFileName(szSrcPath) + ".pdf";
                 if (Utils.Ofd2Pdf(szSrcPath, szTmpFilePath)) {
-                    doc = SpireUtils.CreatePdfFromPdfFile(szTmpFilePath, indices);
+                    doc = SpireUtils.CreatePdfFromPdfFile(szTmpFilePath, null);
                     File.Delete(szTmpFilePath);
                 }
                 else {
@@ -297,7 +297,7 @@ class OfdConverter
             {
                 string szTmpFilePath = Path.GetTempPath() + Path.GetFileName(szSrcPath) + ".pdf";
                 if (Utils.Ofd2Pdf(szSrcPath, szTmpFilePath)) {
-                    doc = SpireUtils.CreatePdfFromPdfFile(szTmpFilePath, indices);
+                    doc = SpireUtils.CreatePdfFromPdfFile(szTmpFilePath, null);
                     File.Delete(szTmpFilePath);
                 }
                 else {

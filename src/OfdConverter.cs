@@ -205,8 +205,9 @@ class OfdConverter
 
     /// <summary>
     /// Renders the selected OFD pages to image files in szDstDir, named from the source file name
-    /// plus an underscore, with extName as the image type. The direct OFD load takes no indices;
-    /// the selection is passed to PdfSaveToImages. Returns 0 or 1, like SimpleOfdConvert.
+    /// plus an underscore, with extName as the image type. Neither the direct OFD load nor its
+    /// fallback takes the indices; the selection is passed to PdfSaveToImages. Returns 0 or 1,
+    /// like SimpleOfdConvert.
     /// </summary>
     protected static int Ofd2Images(string szSrcPath, string szDstDir, string extName, List<int> indices = null)
     {
@@ -231,7 +232,7 @@ class OfdConverter
 
                 if (Utils.Ofd2Pdf(szSrcPath, szPdfPath))
                 {
-                    pdf = SpireUtils.CreatePdfFromPdfFile(szPdfPath, indices);
+                    pdf = SpireUtils.CreatePdfFromPdfFile(szPdfPath, null);
 
                     File.Delete(szPdfPath);
                 }
@@ -310,7 +311,7 @@ class OfdConverter
 
                 if (Utils.Ofd2Pdf(szSrcPath, szPdfPath))
                 {
-                    pdf = SpireUtils.CreatePdfFromPdfFile(szPdfPath, indices);
+                    pdf = SpireUtils.CreatePdfFromPdfFile(szPdfPath, null);
 
                     File.Delete(szPdfPath);
                 }

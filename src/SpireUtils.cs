@@ -591,9 +591,9 @@ class SpireUtils
 
             // The canvas is the sum of sizes along the stacking direction and the shared size
             // across it.
-            Bitmap bitmapResult = new Bitmap(totalWidth, totalHeight);
+            using Bitmap bitmapResult = new Bitmap(totalWidth, totalHeight);
             // 获取Graphics对象
-            Graphics graphics = Graphics.FromImage(bitmapResult);
+            using Graphics graphics = Graphics.FromImage(bitmapResult);
 
             for (int j = 0; j < images.Count; j ++)
             {
