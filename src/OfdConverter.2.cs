@@ -52,30 +52,26 @@ class OfdConverter
 
         try
         {
-            string className = szClassName;
-            string srcPath = szSrcPath;
-            string dstPath = szDstPath;
-
             //开始进度条
             progress += 10;
             Console.WriteLine("{0:0.00}%", progress / 10.0);
 
             //先pdf化
-            if (className.StartsWith("COfd2"))
+            if (szClassName.StartsWith("COfd2"))
             {
                 try
                 {
                     // If direct loading throws, the file is converted to a temporary PDF and
                     // loaded from there. The original exception is rethrown only when that
                     // conversion also fails.
-                    doc = SpireUtils.CreatePdfFromOfdFile(srcPath, indices);
+                    doc = SpireUtils.CreatePdfFromOfdFile(szSrcPath, indices);
                 }
                 catch (System.Exception)
                 {
                     // The temporary name is the temp directory plus the source file name plus
                     // ".pdf". It is deleted only after a successful load.
                     string szTmpFilePath = Path.GetTempPath() + Path.GetFileName(szSrcPath) + ".pdf";
-                    if (Utils.Ofd2Pdf(srcPath, szTmpFilePath)) {
+                    if (Utils.Ofd2Pdf(szSrcPath, szTmpFilePath)) {
                         doc = SpireUtils.CreatePdfFromPdfFile(szTmpFilePath, indices);
                         File.Delete(szTmpFilePath);
                     }
@@ -84,13 +80,13 @@ class OfdConverter
                     }
                 }
             }
-            else if (className.StartsWith("CPdf2"))
+            else if (szClassName.StartsWith("CPdf2"))
             {
-                doc = SpireUtils.CreatePdfFromFile(srcPath, indices);
+                doc = SpireUtils.CreatePdfFromFile(szSrcPath, indices);
             }
-            else if (className.StartsWith("CTxt2"))
+            else if (szClassName.StartsWith("CTxt2"))
             {
-                var result = FileEncodingDetect.Detect(new FileInfo(srcPath));
+                var result = FileEncodingDetect.Detect(new FileInfo(szSrcPath));
                 var encoding = result.Item1;
                 if(encoding == Encoding.ASCII)
                 {
@@ -98,24 +94,24 @@ class OfdConverter
                     // ASCII, so bytes above 127 are not turned into '?'.
                     encoding = Encoding.GetEncoding(0);//string的编码必须是ansi的
                 }
-                doc = SpireUtils.CreatePdfFromText(File.ReadAllText(srcPath, encoding), indices);
+                doc = SpireUtils.CreatePdfFromText(File.ReadAllText(szSrcPath, encoding), indices);
             }
-            else if (className.StartsWith("CWord2"))
+            else if (szClassName.StartsWith("CWord2"))
             {
-                doc = SpireUtils.CreatePdfFromWordFile(srcPath, indices);
+                doc = SpireUtils.CreatePdfFromWordFile(szSrcPath, indices);
             }
-            else if (className.StartsWith("CPpt2"))
+            else if (szClassName.StartsWith("CPpt2"))
             {
-                doc = SpireUtils.CreatePdfFromPptFile(srcPath, indices);
+                doc = SpireUtils.CreatePdfFromPptFile(szSrcPath, indices);
             }
-            else if(className.StartsWith("CExcel2"))
+            else if(szClassName.StartsWith("CExcel2"))
             {
-                doc = SpireUtils.CreatePdfFromExcelFile(srcPath, indices);
+                doc = SpireUtils.CreatePdfFromExcelFile(szSrcPath, indices);
             }
-            else if (className.StartsWith("CImage2"))
+            else if (szClassName.StartsWith("CImage2"))
             {
                 List<string> imageList = new List<string>();
-                imageList.Add(srcPath);
+                imageList.Add(szSrcPath);
                 // A single image is wrapped in a one-item list. No callback is passed, so this
                 // step prints no page progress, and indices are not used.
                 doc = SpireUtils.CreatePdfFromImages(imageList, null);
@@ -130,30 +126,30 @@ class OfdConverter
             Console.WriteLine("{0:0.00}%", progress / 10.0);
 
             //再转换为对应格式
-            if (className.EndsWith("2Pdf"))
+            if (szClassName.EndsWith("2Pdf"))
             {
-                SpireUtils.PdfSaveToFile(doc, dstPath);
+                SpireUtils.PdfSaveToFile(doc, szDstPath);
             }
-            else if (className.EndsWith("2Txt"))
+            else if (szClassName.EndsWith("2Txt"))
             {
-                SpireUtils.PdfSaveToTxtFile(doc, dstPath);
+                SpireUtils.PdfSaveToTxtFile(doc, szDstPath);
             }
-            else if (className.EndsWith("2Word"))
+            else if (szClassName.EndsWith("2Word"))
             {
                 // The extension check ignores case. Any extension other than .doc, including none,
                 // is written as docx.
-                if(Path.GetExtension(dstPath).ToLower() == ".doc")
+                if(Path.GetExtension(szDstPath).ToLower() == ".doc")
                 {
-                    SpireUtils.PdfSaveToDocFile(doc, dstPath);//doc
+                    SpireUtils.PdfSaveToDocFile(doc, szDstPath);//doc
                 }
                 else
                 {
-                    SpireUtils.PdfSaveToDocxFile(doc, dstPath);//docx
+                    SpireUtils.PdfSaveToDocxFile(doc, szDstPath);//docx
                 }
             }
-            else if (className.EndsWith("2Ofd"))
+            else if (szClassName.EndsWith("2Ofd"))
             {
-                SpireUtils.PdfSaveToOfdFile(doc, dstPath);
+                SpireUtils.PdfSaveToOfdFile(doc, szDstPath);
             }
             else
             {
@@ -237,7 +233,7 @@ class OfdConverter
             SpireUtils.ProgressCallback callback = (int iMinVal, int iMaxVal, int iVal, string szInfo) => {
                 // Each call adds the fraction iVal/(iMaxVal-iMinVal) of the range still left below
                 // 990. Example: progress 243, range 10, iVal 1 gives 74.7, so 74 is added.
-                double d = ((double)(iVal) * 1.0 / (iMaxVal - iMinVal)) * (1000 - progress - 10);
+                double d = (iVal * 1.0 / (iMaxVal - iMinVal)) * (1000 - progress - 10);
                 progress += (int)d;
                 Console.WriteLine("{0:0.00}%", progress / 10.0);
             };
@@ -313,7 +309,7 @@ class OfdConverter
 
             //转换pdf为长图
             SpireUtils.ProgressCallback callback = (int iMinVal, int iMaxVal, int iVal, string szInfo) => {
-                double d = ((double)(iVal) * 1.0 / (iMaxVal - iMinVal)) * (1000 - progress - 10);
+                double d = (iVal * 1.0 / (iMaxVal - iMinVal)) * (1000 - progress - 10);
                 progress += (int)d;
                 Console.WriteLine("{0:0.00}%", progress / 10.0);
             };
@@ -383,7 +379,7 @@ class OfdConverter
             SpireUtils.ProgressCallback callback = (int iMinVal, int iMaxVal, int iVal, string szInfo) => {
                 // This leaves 233 tenths of headroom instead of 10, kept for the OFD save that
                 // follows. Each update also prints szInfo after the percentage.
-                double d = ((double)(iVal) * 1.0 / (iMaxVal - iMinVal)) * (1000 - progress - 233);
+                double d = (iVal * 1.0 / (iMaxVal - iMinVal)) * (1000 - progress - 233);
                 progress += (int)d;
                 Console.WriteLine("{0:0.00}% {1}", progress / 10.0, szInfo);
             };
@@ -423,8 +419,7 @@ class OfdConverter
     protected static List<int>? ParseIntArray(string szText)
     {
         try {
-            var result = JsonConvert.DeserializeObject<List<int>>(szText);
-            return result;
+            return JsonConvert.DeserializeObject<List<int>>(szText);
         }
         catch(System.Exception) { }
 

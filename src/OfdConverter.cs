@@ -63,14 +63,10 @@ class OfdConverter
 
         try
         {
-            string szClassNameTmp = szClassName;
-            string szSrcPathTmp = szSrcPath;
-            string szDstPathTmp = szDstPath;
-
             progress += 10;
             Console.WriteLine(string.Format("{0:0.00}%", progress / 10.0));
 
-            if (szClassNameTmp.StartsWith("COfd2"))
+            if (szClassName.StartsWith("COfd2"))
             {
                 // If the library cannot read the OFD directly, the file is converted to a
                 // temporary PDF in the system temp folder (temp path, then source file name, then
@@ -78,13 +74,13 @@ class OfdConverter
                 // original exception is rethrown.
                 try
                 {
-                    pdf = SpireUtils.CreatePdfFromOfdFile(szSrcPathTmp, indices);
+                    pdf = SpireUtils.CreatePdfFromOfdFile(szSrcPath, indices);
                 }
                 catch (Exception)
                 {
                     string szPdfPath = Path.GetTempPath() + Path.GetFileName(szSrcPath) + ".pdf";
 
-                    if (Utils.Ofd2Pdf(szSrcPathTmp, szPdfPath))
+                    if (Utils.Ofd2Pdf(szSrcPath, szPdfPath))
                     {
                         pdf = SpireUtils.CreatePdfFromPdfFile(szPdfPath, indices);
 
@@ -96,13 +92,13 @@ class OfdConverter
                     }
                 }
             }
-            else if (szClassNameTmp.StartsWith("CPdf2"))
+            else if (szClassName.StartsWith("CPdf2"))
             {
-                pdf = SpireUtils.CreatePdfFromFile(szSrcPathTmp, indices);
+                pdf = SpireUtils.CreatePdfFromFile(szSrcPath, indices);
             }
-            else if (szClassNameTmp.StartsWith("CTxt2"))
+            else if (szClassName.StartsWith("CTxt2"))
             {
-                var fileInfo = new FileInfo(szSrcPathTmp);
+                var fileInfo = new FileInfo(szSrcPath);
                 var (detectedEncoding, _) = FileEncodingDetect.Detect(fileInfo);
 
                 // Reading as ASCII would turn every byte above 127 into a question mark, so a file
@@ -112,29 +108,29 @@ class OfdConverter
                     detectedEncoding = Encoding.GetEncoding(0);
                 }
 
-                var szText = File.ReadAllText(szSrcPathTmp, detectedEncoding);
+                var szText = File.ReadAllText(szSrcPath, detectedEncoding);
 
                 pdf = SpireUtils.CreatePdfFromText(szText, indices);
             }
-            else if (szClassNameTmp.StartsWith("CWord2"))
+            else if (szClassName.StartsWith("CWord2"))
             {
-                pdf = SpireUtils.CreatePdfFromWordFile(szSrcPathTmp, indices);
+                pdf = SpireUtils.CreatePdfFromWordFile(szSrcPath, indices);
             }
-            else if (szClassNameTmp.StartsWith("CPpt2"))
+            else if (szClassName.StartsWith("CPpt2"))
             {
-                pdf = SpireUtils.CreatePdfFromPptFile(szSrcPathTmp, indices);
+                pdf = SpireUtils.CreatePdfFromPptFile(szSrcPath, indices);
             }
-            else if (szClassNameTmp.StartsWith("CExcel2"))
+            else if (szClassName.StartsWith("CExcel2"))
             {
-                pdf = SpireUtils.CreatePdfFromExcelFile(szSrcPathTmp, indices);
+                pdf = SpireUtils.CreatePdfFromExcelFile(szSrcPath, indices);
             }
-            else if (szClassNameTmp.StartsWith("CImage2"))
+            else if (szClassName.StartsWith("CImage2"))
             {
                 // A single image becomes a one-item list; page indices are not applied and no
                 // progress callback is given.
                 List<string> imagePaths = new List<string>();
 
-                imagePaths.Add(szSrcPathTmp);
+                imagePaths.Add(szSrcPath);
 
                 pdf = SpireUtils.CreatePdfFromImages(imagePaths, null);
             }
@@ -148,30 +144,30 @@ class OfdConverter
 
             // This point is reached only after a source branch succeeded, so pdf is set here; the
             // null-forgiving operators rely on that.
-            if (szClassNameTmp.EndsWith("2Pdf"))
+            if (szClassName.EndsWith("2Pdf"))
             {
-                SpireUtils.PdfSaveToFile(pdf!, szDstPathTmp);
+                SpireUtils.PdfSaveToFile(pdf!, szDstPath);
             }
-            else if (szClassNameTmp.EndsWith("2Txt"))
+            else if (szClassName.EndsWith("2Txt"))
             {
-                SpireUtils.PdfSaveToTxtFile(pdf!, szDstPathTmp);
+                SpireUtils.PdfSaveToTxtFile(pdf!, szDstPath);
             }
-            else if (szClassNameTmp.EndsWith("2Word"))
+            else if (szClassName.EndsWith("2Word"))
             {
                 // Only a ".doc" extension, in any letter case, gives the older binary format;
                 // every other extension, including none, is saved as .docx.
-                if (Path.GetExtension(szDstPathTmp).ToLower() == ".doc")
+                if (Path.GetExtension(szDstPath).ToLower() == ".doc")
                 {
-                    SpireUtils.PdfSaveToDocFile(pdf!, szDstPathTmp);
+                    SpireUtils.PdfSaveToDocFile(pdf!, szDstPath);
                 }
                 else
                 {
-                    SpireUtils.PdfSaveToDocxFile(pdf!, szDstPathTmp);
+                    SpireUtils.PdfSaveToDocxFile(pdf!, szDstPath);
                 }
             }
-            else if (szClassNameTmp.EndsWith("2Ofd"))
+            else if (szClassName.EndsWith("2Ofd"))
             {
-                SpireUtils.PdfSaveToOfdFile(pdf!, szDstPathTmp);
+                SpireUtils.PdfSaveToOfdFile(pdf!, szDstPath);
             }
             else
             {
@@ -480,16 +476,12 @@ class OfdConverter
 
         try
         {
-            string szClassNameTmp = szClassName;
-            string szSrcPathTmp = szSrcPath;
-            string szDstPathTmp = szDstPath;
-
             progress += 10;
             Console.WriteLine(string.Format("{0:0.00}%", progress / 10.0));
 
-            if (szClassNameTmp.StartsWith("CTxt2"))
+            if (szClassName.StartsWith("CTxt2"))
             {
-                var fileInfo = new FileInfo(szSrcPathTmp);
+                var fileInfo = new FileInfo(szSrcPath);
                 var (detectedEncoding, _) = FileEncodingDetect.Detect(fileInfo);
 
                 // Same ASCII rule as in SimpleOfdConvert.
@@ -500,7 +492,7 @@ class OfdConverter
 
                 doc.LoadText(szSrcPath, detectedEncoding);
             }
-            else if (szClassNameTmp.StartsWith("CWord2"))
+            else if (szClassName.StartsWith("CWord2"))
             {
                 doc.LoadFromFile(szSrcPath);
             }
@@ -512,19 +504,19 @@ class OfdConverter
             progress += 233;
             Console.WriteLine(string.Format("{0:0.00}%", progress / 10.0));
 
-            if (szClassNameTmp.EndsWith("2Txt"))
+            if (szClassName.EndsWith("2Txt"))
             {
-                doc.SaveToFile(szDstPathTmp, FileFormat.Txt);
+                doc.SaveToFile(szDstPath, FileFormat.Txt);
             }
-            else if (szClassNameTmp.EndsWith("2Word"))
+            else if (szClassName.EndsWith("2Word"))
             {
-                if (Path.GetExtension(szDstPathTmp).ToLower() == ".doc")
+                if (Path.GetExtension(szDstPath).ToLower() == ".doc")
                 {
-                    doc.SaveToFile(szDstPathTmp, FileFormat.Doc);
+                    doc.SaveToFile(szDstPath, FileFormat.Doc);
                 }
                 else
                 {
-                    doc.SaveToFile(szDstPathTmp, FileFormat.Docx);
+                    doc.SaveToFile(szDstPath, FileFormat.Docx);
                 }
             }
             else
