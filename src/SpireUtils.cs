@@ -252,9 +252,7 @@ class SpireUtils
         //调用方法并以流的格式保存结果文档
         workbook.SaveToStream(ms, FileFormatXls.PDF);
 
-        PdfDocument? pdfDoc = new PdfDocument(ms);
-
-        return pdfDoc;
+        return new PdfDocument(ms);
     }
 
     public static PdfDocument? CreatePdfFromPptFile(string filePath, List<int>? indices = null)
@@ -334,20 +332,18 @@ class SpireUtils
 
     public static string PdfSaveToFile(PdfDocument pdfDoc, string dstPath)
     {
-        string filePath = dstPath;
         // 保存PDF文件
-        pdfDoc.SaveToFile(filePath, FileFormatPdf.PDF);
+        pdfDoc.SaveToFile(dstPath, FileFormatPdf.PDF);
 
-        return filePath;
+        return dstPath;
     }
 
     public static string PdfSaveToOfdFile(PdfDocument pdfDoc, string dstPath)
     {
-        string filePath = dstPath;
         // 保存PDF文件
-        pdfDoc.SaveToFile(filePath, FileFormatPdf.OFD);
+        pdfDoc.SaveToFile(dstPath, FileFormatPdf.OFD);
         
-        return filePath;
+        return dstPath;
     }
 
     public static string PdfSaveToDocFile(PdfDocument pdfDoc, string dstPath)
@@ -357,10 +353,9 @@ class SpireUtils
         pdfDoc.SaveToStream(stream, FileFormatPdf.DOC);
         Document doc = new Document(stream);
 
-        string filePath = dstPath;
-        doc.SaveToFile(filePath, FileFormatDoc.Doc);
+        doc.SaveToFile(dstPath, FileFormatDoc.Doc);
 
-        return filePath;
+        return dstPath;
     }
 
     public static string PdfSaveToDocxFile(PdfDocument pdfDoc, string dstPath)
@@ -369,18 +364,17 @@ class SpireUtils
         pdfDoc.SaveToStream(stream, FileFormatPdf.DOCX);
         Document doc = new Document(stream);
 
-        string filePath = dstPath;
-        doc.SaveToFile(filePath, FileFormatDoc.Docx);
+        doc.SaveToFile(dstPath, FileFormatDoc.Docx);
 
-        return filePath;
+        return dstPath;
     }
 
     public static string PdfSaveToTxtFile(PdfDocument pdfDoc, string dstPath)
     {
-        string hasEncodingGBKCharactersPdfText = GetPdfText(pdfDoc);
+        string pdfText = GetPdfText(pdfDoc);
 
         // The text is always written as UTF-8, whatever encoding it had inside the PDF.
-        File.WriteAllText(dstPath, hasEncodingGBKCharactersPdfText, Encoding.UTF8);
+        File.WriteAllText(dstPath, pdfText, Encoding.UTF8);
 
         return dstPath;
     }
@@ -542,7 +536,7 @@ class SpireUtils
                 totalWidth = images.Max((Image img) => img.Width);
             }
 
-            List<Rectangle> srcRects = new List<Rectangle>();
+            List<Rectangle> destRects = new List<Rectangle>();
 
             for (int j = 0; j < images.Count; j ++)
             {
@@ -567,7 +561,7 @@ class SpireUtils
 
                     // Pages are placed left to right; the x offset is the running width minus this
                     // page's width.
-                    srcRects.Add(new Rectangle(totalWidth - width, 0, width, height));
+                    destRects.Add(new Rectangle(totalWidth - width, 0, width, height));
                 }
                 else
                 {
@@ -585,7 +579,7 @@ class SpireUtils
 
                     // Pages are placed top to bottom; the y offset is the running height minus
                     // this page's height.
-                    srcRects.Add(new Rectangle(0, totalHeight - height, width, height));
+                    destRects.Add(new Rectangle(0, totalHeight - height, width, height));
                 }
             }
 
@@ -598,7 +592,7 @@ class SpireUtils
             for (int j = 0; j < images.Count; j ++)
             {
                 Image image = images[j];
-                Rectangle destRect = srcRects[j];
+                Rectangle destRect = destRects[j];
                 Rectangle srcRect = new Rectangle(0, 0, image.Width, image.Height);
                 // 绘制图像
                 graphics.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
