@@ -371,7 +371,7 @@ class OfdConverter
             progress += 10;
             Console.WriteLine(string.Format("{0:0.00}%", progress / 10.0));
 
-            List<string> szImagesList = new List<string>();
+            List<string> imagePaths = new List<string>();
             // The list is read as UTF-8. Each line is trimmed and blank lines are skipped, so a
             // trailing newline adds no empty path.
             using (var sr = new StreamReader(szImagesListPath, Encoding.UTF8))
@@ -382,7 +382,7 @@ class OfdConverter
                 {
                     line = line.Trim();
                     if (string.IsNullOrEmpty(line)) continue;
-                    szImagesList.Add(line);
+                    imagePaths.Add(line);
                 }
             }
 
@@ -399,7 +399,7 @@ class OfdConverter
                 progress += (int)f;
                 Console.WriteLine(string.Format("{0:0.00}% {1}", progress / 10.0, szInfo));
             };
-            pdf = SpireUtils.CreatePdfFromImages(szImagesList, callback);
+            pdf = SpireUtils.CreatePdfFromImages(imagePaths, callback);
 
             SpireUtils.PdfSaveToOfdFile(pdf, szDstPath);
         }
